@@ -12,6 +12,7 @@ public enum PlaybackState
     Paused = 4,
     Stopped = 5,
     Error = 6,
+    Ended = 7,
 }
 
 /// <summary>

@@ -4,8 +4,6 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Channels;
-using GuitarVideoBuilder2.Playback.Extraction;
-using GuitarVideoBuilder2.Playback.Media;
 using GuitarVideoBuilder2.Playback.Output;
 using FFmpeg.AutoGen;
 using Vortice.Direct3D11;

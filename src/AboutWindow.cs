@@ -1,0 +1,4 @@
+using System.Windows;
+namespace GuitarVideoBuilder2;
+// SKELETON
+public class AboutWindow : Window { }
