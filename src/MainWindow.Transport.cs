@@ -82,6 +82,15 @@ public partial class MainWindow
                 UpdatePlaybackButtons(state);
             }
             UpdateOutputDisplay(); // Keep the output status fresh across state changes.
+            // The system and display stay awake only while something plays.
+            if (state == Playback.PlaybackState.Playing)
+            {
+                Playback.IdleSuppressor.Suppress();
+            }
+            else
+            {
+                Playback.IdleSuppressor.Release();
+            }
         });
     }
 
