@@ -1123,7 +1123,7 @@ public partial class MainWindow : Window
     private void UpdatePlaybackButtons(PlaybackState state)
     {
         // Transport controls stay disabled until the media is open.
-        bool idle = state is PlaybackState.Stopped or PlaybackState.Paused
+        bool idle = state is PlaybackState.Ready or PlaybackState.Stopped or PlaybackState.Paused
             or PlaybackState.Playing or PlaybackState.Ended;
 
         btnPlay.IsEnabled = idle && state != PlaybackState.Playing;

@@ -1,4 +1,0 @@
-using System.Windows;
-namespace GuitarVideoBuilder2;
-// SKELETON
-public class AboutWindow : Window { }
