@@ -435,7 +435,6 @@ public sealed unsafe class WriteableBitmapVideoRenderer : IVideoSink
             throw new InvalidOperationException(
                 $"swscale cannot convert {srcFormat} {av->width}x{av->height} to BGRA {scaledWidth}x{scaledHeight}.");
         }
-        SetColorspace(av);
 
         int outStride = AlignedStride(outWidth);
         _staging = EnsureBuffer(_staging, ref _stagingCapacity, (nuint)outStride * (nuint)outHeight);
@@ -451,23 +450,6 @@ public sealed unsafe class WriteableBitmapVideoRenderer : IVideoSink
         _stagingWidth = outWidth;
         _stagingHeight = outHeight;
         _stagingStride = outStride;
-    }
-
-    /// <summary>
-    /// swscale assumes BT.601 limited range unless told otherwise, which shifts the colours of
-    /// the BT.709 video most cameras record. An unflagged source of 720 lines or more is taken
-    /// as BT.709, as players do.
-    /// </summary>
-    private void SetColorspace(AVFrame* av)
-    {
-        int colorspace = av->colorspace == AVColorSpace.AVCOL_SPC_UNSPECIFIED
-            ? (av->height >= 720 ? ffmpeg.SWS_CS_ITU709 : ffmpeg.SWS_CS_DEFAULT)
-            : (int)av->colorspace;
-        int srcRange = av->color_range == AVColorRange.AVCOL_RANGE_JPEG ? 1 : 0;
-        ffmpeg.sws_setColorspaceDetails(_sws,
-            *(int_array4*)ffmpeg.sws_getCoefficients(colorspace), srcRange,
-            *(int_array4*)ffmpeg.sws_getCoefficients(ffmpeg.SWS_CS_DEFAULT), 1,
-            0, 1 << 16, 1 << 16);
     }
 
     /// <summary>
