@@ -90,6 +90,57 @@ public static class FFmpegInitializer
         ffmpeg.av_dict_set_int(opts, "short_seek_size", NetworkShortSeekSizeBytes, 0);
     }
 
+    /// <summary>
+    /// Opens the input and reads its stream info, the same way for both decoders. The watchdog is
+    /// installed before the open, so a stalled connect or handshake of a network source can be
+    /// aborted as well; each network step gets a fresh open window. On failure nothing is left
+    /// open and the exception says why.
+    /// </summary>
+    internal static unsafe AVFormatContext* OpenInput(string path, FFmpegIoWatchdog watchdog)
+    {
+        bool isNetworkSource = IsNetworkSource(path);
+        AVFormatContext* formatCtx = ffmpeg.avformat_alloc_context();
+        if (formatCtx == null)
+            throw new InvalidOperationException("avformat_alloc_context failed.");
+        watchdog.Install(formatCtx);
+        AVDictionary* options = null;
+        try
+        {
+            if (isNetworkSource)
+            {
+                ApplyNetworkStreamOptions(&options, path);
+                ffmpeg.av_dict_set(&options, "protocol_whitelist", ProtocolWhitelist, 0);
+                watchdog.ArmDeadline(FFmpegIoWatchdog.OpenTimeoutMs);
+            }
+            // A failed open frees the context itself.
+            int rc = ffmpeg.avformat_open_input(&formatCtx, path, null, &options);
+            if (rc < 0)
+                throw new InvalidOperationException($"Could not open '{path}': {DescribeError(rc)}");
+
+            if (isNetworkSource)
+                watchdog.ArmDeadline(FFmpegIoWatchdog.OpenTimeoutMs);
+            rc = ffmpeg.avformat_find_stream_info(formatCtx, null);
+            if (rc < 0)
+            {
+                ffmpeg.avformat_close_input(&formatCtx);
+                throw new InvalidOperationException($"Could not read stream info of '{path}': {DescribeError(rc)}");
+            }
+            return formatCtx;
+        }
+        finally
+        {
+            ffmpeg.av_dict_free(&options);
+            watchdog.DisarmDeadline();
+        }
+    }
+
+    private static unsafe string DescribeError(int code)
+    {
+        var buf = stackalloc byte[256];
+        ffmpeg.av_strerror(code, buf, 256);
+        return System.Runtime.InteropServices.Marshal.PtrToStringAnsi((IntPtr)buf) ?? $"FFmpeg error {code}";
+    }
+
     /// <summary>True when all five required DLLs are present in the app directory.</summary>
     public static bool HasBundledLibraries()
     {

@@ -29,39 +29,7 @@ public sealed unsafe partial class FFmpegVideoDecoder
         _isNetworkSource = FFmpegInitializer.IsNetworkSource(path);
         try
         {
-            AVFormatContext* formatCtx = ffmpeg.avformat_alloc_context();
-            if (formatCtx == null)
-                throw new InvalidOperationException("avformat_alloc_context failed.");
-            // Installed before the open, so a stalled connect or handshake can be aborted as well.
-            _ioWatchdog.Install(formatCtx);
-            AVDictionary* options = null;
-            int rc;
-            try
-            {
-                if (_isNetworkSource)
-                {
-                    FFmpegInitializer.ApplyNetworkStreamOptions(&options, path);
-                    ffmpeg.av_dict_set(&options, "protocol_whitelist", FFmpegInitializer.ProtocolWhitelist, 0);
-                    _ioWatchdog.ArmDeadline(FFmpegIoWatchdog.OpenTimeoutMs);
-                }
-                // A failed open frees the context itself and nulls the local, so nothing leaks here.
-                rc = ffmpeg.avformat_open_input(&formatCtx, path, null, &options);
-                if (rc < 0)
-                    throw new InvalidOperationException($"Could not open '{path}': {FormatError(rc)}");
-                _formatCtx = formatCtx;
-
-                // Probing reads more of a network source, so it gets a fresh open window.
-                if (_isNetworkSource)
-                    _ioWatchdog.ArmDeadline(FFmpegIoWatchdog.OpenTimeoutMs);
-                rc = ffmpeg.avformat_find_stream_info(_formatCtx, null);
-                if (rc < 0)
-                    throw new InvalidOperationException($"Could not read stream info of '{path}': {FormatError(rc)}");
-            }
-            finally
-            {
-                ffmpeg.av_dict_free(&options);
-                _ioWatchdog.DisarmDeadline();
-            }
+            _formatCtx = FFmpegInitializer.OpenInput(path, _ioWatchdog);
 
             AVCodec* codec = null;
             int streamIndex = ffmpeg.av_find_best_stream(
@@ -80,7 +48,7 @@ public sealed unsafe partial class FFmpegVideoDecoder
             _codecCtx = ffmpeg.avcodec_alloc_context3(codec);
             if (_codecCtx == null)
                 throw new InvalidOperationException("avcodec_alloc_context3 failed.");
-            rc = ffmpeg.avcodec_parameters_to_context(_codecCtx, stream->codecpar);
+            int rc = ffmpeg.avcodec_parameters_to_context(_codecCtx, stream->codecpar);
             if (rc < 0)
                 throw new InvalidOperationException($"avcodec_parameters_to_context failed: {FormatError(rc)}");
             // Lets the decoder work out best_effort_timestamp in stream time-base units.
