@@ -27,12 +27,6 @@ public sealed class WasapiExclusiveAudioSink : WasapiAudioSink
     /// <summary>True while the current file plays shared because exclusive mode was not had.</summary>
     public bool FellBackToShared { get; private set; }
 
-    /// <summary>
-    /// The device's own channel count: exclusive streams rarely open in any other, so the decoder
-    /// mixes to it (a mono recording would otherwise always fall back to shared).
-    /// </summary>
-    public override int? RequiredChannels => DeviceChannels;
-
     /// <summary>The file's own rate: playing it unresampled is the point of exclusive mode.</summary>
     public override int ResolvePlaybackRate(int sourceRate) => sourceRate;
 

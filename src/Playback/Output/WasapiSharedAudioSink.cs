@@ -5,8 +5,7 @@ namespace GuitarVideoBuilder2.Playback.Output;
 
 /// <summary>
 /// WASAPI shared mode: the Windows audio engine mixes and converts to the device format, so any
-/// rate and channel count plays. The rate is capped to its family so the decoder resamples at
-/// most once.
+/// rate plays. The rate is capped to its family so the decoder resamples at most once.
 /// </summary>
 public sealed class WasapiSharedAudioSink : WasapiAudioSink
 {
@@ -67,8 +66,12 @@ public abstract class WasapiAudioSink : IAudioSink
 
     public AudioFormat? CurrentFormat => _source?.Format;
 
-    /// <summary>Null: the source keeps its own channel count.</summary>
-    public virtual int? RequiredChannels => null;
+    /// <summary>
+    /// The endpoint's own channel count, so the decoder spreads a mono file to both sides: a mono
+    /// stream's speaker mask names front-left alone, which the shared mixer plays on the left only,
+    /// and an exclusive stream rarely opens in any other count.
+    /// </summary>
+    public int? RequiredChannels => DeviceChannels;
 
     public double Volume
     {
