@@ -95,8 +95,8 @@ public partial class MainWindow
 
         UpdateOutputMenuEnabled();
 
-        // A switch awaits the player; ignore further switches until it has
-        // finished so two reconfigurations never interleave.
+        // A switch awaits the player; a switch made meanwhile is left to the running one, which
+        // catches up with it below, so two reconfigurations never interleave.
         if (_isSwitchingTab)
         {
             return;
@@ -105,7 +105,13 @@ public partial class MainWindow
         _isSwitchingTab = true;
         try
         {
-            await SwitchTabPlaybackAsync(tabMain.SelectedIndex);
+            int index;
+            do
+            {
+                index = tabMain.SelectedIndex;
+                await SwitchTabPlaybackAsync(index);
+            }
+            while (index != tabMain.SelectedIndex);
         }
         catch (Exception ex)
         {
@@ -850,6 +856,8 @@ public partial class MainWindow
         }
 
         string baseName = Path.GetFileNameWithoutExtension(videoPath);
+        // Disabled before the first await, so a second click cannot start another extract.
+        btnExtract.IsEnabled = false;
         var videoCodec = await FFmpegRunner.DetectVideoCodecAsync(videoPath, CancellationToken.None);
         // These codecs are re-encoded and written as .mkv. Everything else is stream-copied into
         // the source's own extension.
@@ -859,7 +867,6 @@ public partial class MainWindow
         string videoOutPath = Path.Combine(dir, baseName + ExtractedSyncSuffix + videoExtension);
         string wavOutPath = Path.Combine(dir, baseName + ExtractedSyncSuffix + WavFileExtension);
 
-        btnExtract.IsEnabled = false;
         txtSyncStatus.Text = L(needsReencode ? "Sync_ExtractRunningReencode" : "Sync_ExtractRunning");
         try
         {
@@ -914,25 +921,25 @@ public partial class MainWindow
     private static string BuildSyncWavArgs(
         string wavPath, TimeSpan inPoint, TimeSpan outPoint, double syncOffsetMs, string outputPath, string? wavCodec)
     {
-        string Cut(double? wavStartSeconds, TimeSpan duration)
+        string Cut(double? wavStartSeconds, TimeSpan duration, string delayFilter = "")
         {
             string seekArg = wavStartSeconds is { } start ? "-ss " + FFmpegRunner.FormatSeconds(start) + " " : "";
             return seekArg +
-                   $"-i \"{wavPath}\" -t {FFmpegRunner.FormatSeconds(duration.TotalSeconds)} {OutputWavEncodeArgs(wavCodec)} \"{outputPath}\"";
+                   $"-i \"{wavPath}\" -t {FFmpegRunner.FormatSeconds(duration.TotalSeconds)} {OutputWavEncodeArgs(wavCodec, delayFilter)} \"{outputPath}\"";
         }
 
         var segment = outPoint - inPoint;
         // Example: segment 10 s. Offset +1500 ms gives "-ss 1.5 -t 10". Offset -2000 ms gives no
-        // seek and "-t 8". A gap of 10 s or more keeps "-t 10".
+        // seek, 2 s of leading silence and "-t 10".
         if (syncOffsetMs >= 0)
         {
             // The segment starts this far into the WAV.
             return Cut(syncOffsetMs / 1000.0, segment);
         }
 
-        // The WAV starts after In: take it from its start, shortened by the gap.
-        var shortened = segment - TimeSpan.FromMilliseconds(-syncOffsetMs);
-        return shortened <= TimeSpan.Zero ? Cut(null, segment) : Cut(null, shortened);
+        // The WAV starts after In: it is taken from its start behind silence as long as the gap,
+        // so it lines up with the clip, which starts at In.
+        return Cut(null, segment, ",adelay=" + FFmpegRunner.FormatSeconds(-syncOffsetMs) + ":all=1");
     }
 
     // ===== Tab 2: buttons and texts =====

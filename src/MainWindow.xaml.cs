@@ -1588,13 +1588,13 @@ public partial class MainWindow : Window
         return $"{(int)ts.TotalHours:D2}:{ts.Minutes:D2}:{ts.Seconds:D2}.{ts.Milliseconds:D3}";
     }
 
-    private static string OutputWavEncodeArgs(string? wavCodec)
+    private static string OutputWavEncodeArgs(string? wavCodec, string extraFilters = "")
     {
         // A detected pcm_* codec is kept, e.g. pcm_s24le stays 24-bit. Null or any non-PCM codec
         // becomes pcm_s16le.
         string codec = wavCodec?.StartsWith(PcmCodecPrefix, StringComparison.Ordinal) == true
             ? wavCodec
             : Pcm16WavCodec;
-        return WavTrimArgs + " -acodec " + codec;
+        return WavTrimArgs + extraFilters + " -acodec " + codec;
     }
 }
