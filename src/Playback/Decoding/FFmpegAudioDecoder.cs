@@ -181,6 +181,10 @@ public sealed partial class FFmpegAudioDecoder : IAudioSource, IDisposable
     /// it is empty, then returns it to the pool and reads the next chunk
     /// from <see cref="_prefetchChannel"/>.</summary>
     private byte[]? _currentChunkBuffer;
+    /// <summary>Held by <see cref="Read(Span{byte})"/> while it uses the current chunk and by
+    /// <see cref="StopProducer"/> while it returns it, so a seek on another thread never pools a
+    /// chunk the render callback is still copying.</summary>
+    private readonly object _chunkLock = new();
     private int _currentChunkOffset;
     private int _currentChunkLength;
 
@@ -201,7 +205,7 @@ public sealed partial class FFmpegAudioDecoder : IAudioSource, IDisposable
     private CancellationTokenSource? _packetProducerCts;
 
     /// <summary>Set when the demux thread reached the end of the file (or
-    /// timed out) and completed the packet queue.</summary>
+    /// timed out, or hit a lasting read error) and completed the packet queue.</summary>
     private volatile bool _endOfPackets;
 
     public FFmpegAudioDecoder(string path, Func<int, int>? rateResolver = null, int? requiredChannels = null)
@@ -383,9 +387,15 @@ public sealed partial class FFmpegAudioDecoder : IAudioSource, IDisposable
                         return;
                     }
 
-                    // Any other negative read result is retried with a fresh packet, with no limit
-                    // on retries.
-                    continue;
+                    // EAGAIN is retried with a fresh packet. Any other error lasts (a dropped
+                    // connection, a disk error), so it ends the stream as a timeout does.
+                    if (rf == ffmpeg.AVERROR(ffmpeg.EAGAIN))
+                        continue;
+                    AsioDiagnosticLog.Line(
+                        $"[DiagPacketQueue-ERR] av_read_frame failed: {FormatError(rf)} — treating as end of stream");
+                    _endOfPackets = true;
+                    pktQueue.Writer.TryComplete();
+                    return;
                 }
 
                 // Packets from other streams are freed here, so only audio packets ever enter the
@@ -539,14 +549,17 @@ public sealed partial class FFmpegAudioDecoder : IAudioSource, IDisposable
             $"[DiagProducerJoin] producer=b tid={outerTid} cancel={p3aMsInt}ms drain={p3bMsInt}ms" +
             $" join={(joinRan ? p3cMs.ToString() : "skip")}ms");
 
-        // The consumer's partly read chunk is also returned. Read must not run at the same time,
-        // or it would copy from a returned buffer.
-        if (_currentChunkBuffer != null)
+        // The consumer's partly read chunk is also returned, under the lock Read copies under, so
+        // a Read in flight never copies from a returned buffer or returns it a second time.
+        lock (_chunkLock)
         {
-            ArrayPool<byte>.Shared.Return(_currentChunkBuffer);
-            _currentChunkBuffer = null;
-            _currentChunkOffset = 0;
-            _currentChunkLength = 0;
+            if (_currentChunkBuffer != null)
+            {
+                ArrayPool<byte>.Shared.Return(_currentChunkBuffer);
+                _currentChunkBuffer = null;
+                _currentChunkOffset = 0;
+                _currentChunkLength = 0;
+            }
         }
         _producerCts?.Dispose();
         _producerCts = null;
@@ -834,7 +847,7 @@ public sealed partial class FFmpegAudioDecoder : IAudioSource, IDisposable
                 if (!_endOfPackets)
                 {
                     // The demux thread stopped without reaching the end of
-                    // the file (read error or stop request).
+                    // the file (producer failure or stop request).
                     return ffmpeg.AVERROR(ffmpeg.EAGAIN);
                 }
 
@@ -1001,7 +1014,10 @@ public sealed partial class FFmpegAudioDecoder : IAudioSource, IDisposable
         wallStageSw.Restart();
         // The order matters: the demux thread may be blocked in WriteAsync on a full queue, and
         // its stop path drains the queue and signals the abort before joining. The prefetch thread
-        // is stopped second, so it no longer holds _lock when the seek takes it.
+        // is stopped second, so it no longer holds _lock when the seek takes it. Its token is
+        // cancelled before the packet queue completes, so the empty fill it gets then is not taken
+        // for the end of the source.
+        _producerCts?.Cancel();
         StopPacketProducer();
         wallPhase1a = wallStageSw.ElapsedMilliseconds;
 
@@ -1470,83 +1486,86 @@ public sealed partial class FFmpegAudioDecoder : IAudioSource, IDisposable
         string diagSilenceFill = "none";
 
         int total = 0;
-        while (total < destination.Length)
+        lock (_chunkLock)
         {
-            diagIters++;
-
-            var chan = _prefetchChannel;
-            // The channel is null during a seek or after dispose. Reads in that window return
-            // silence.
-            if (chan == null)
+            while (total < destination.Length)
             {
-                diagSilenceFill = "channelNull";
-                total = Fail(destination, total, false);
-                break;
-            }
+                diagIters++;
 
-            if (_currentChunkBuffer == null)
-            {
-                diagTrwCalls++;
-                // TryRead never blocks. An empty channel yields silence immediately instead of a
-                // wait on the audio thread.
-                if (!chan.Reader.TryRead(out var seg))
+                var chan = _prefetchChannel;
+                // The channel is null during a seek or after dispose. Reads in that window return
+                // silence.
+                if (chan == null)
                 {
-                    diagTrwEmpty++;
-                    if (chan.Reader.Completion.IsCompleted)
-                    {
-                        diagSilenceFill = _endOfSource ? "eof" : "completedNotEof";
-                        total = Fail(destination, total, _endOfSource);
-                        break;
-                    }
-
-                    diagSilenceFill = "emptyNonCompleted";
+                    diagSilenceFill = "channelNull";
                     total = Fail(destination, total, false);
                     break;
                 }
 
-                _currentChunkBuffer = seg.Buffer;
-                _currentChunkOffset = 0;
-                _currentChunkLength = seg.Length;
-
-                // Emit a low-water line when fewer than
-                // PrefetchLowLevelPercent percent of the ring's chunks
-                // remain queued. Diagnostic only.
-                int remaining = chan.Reader.Count;
-                // With LongSeekThresholdMs at 100 this compares percentages. For example, with 16
-                // chunks of capacity and the 25 percent low level, the right side is 400, so the
-                // line is logged only when fewer than 4 chunks (remaining times 100 below 400) are
-                // left queued.
-                if (remaining * LongSeekThresholdMs <
-                    _prefetchCapacityChunks * PrefetchLowLevelPercent)
+                if (_currentChunkBuffer == null)
                 {
-                    AsioDiagnosticLog.Line(
-                        $"[DiagPrefetch-Low] remaining={remaining}/" +
-                        $"{_prefetchCapacityChunks} chunks");
+                    diagTrwCalls++;
+                    // TryRead never blocks. An empty channel yields silence immediately instead of a
+                    // wait on the audio thread.
+                    if (!chan.Reader.TryRead(out var seg))
+                    {
+                        diagTrwEmpty++;
+                        if (chan.Reader.Completion.IsCompleted)
+                        {
+                            diagSilenceFill = _endOfSource ? "eof" : "completedNotEof";
+                            total = Fail(destination, total, _endOfSource);
+                            break;
+                        }
+
+                        diagSilenceFill = "emptyNonCompleted";
+                        total = Fail(destination, total, false);
+                        break;
+                    }
+
+                    _currentChunkBuffer = seg.Buffer;
+                    _currentChunkOffset = 0;
+                    _currentChunkLength = seg.Length;
+
+                    // Emit a low-water line when fewer than
+                    // PrefetchLowLevelPercent percent of the ring's chunks
+                    // remain queued. Diagnostic only.
+                    int remaining = chan.Reader.Count;
+                    // With LongSeekThresholdMs at 100 this compares percentages. For example, with 16
+                    // chunks of capacity and the 25 percent low level, the right side is 400, so the
+                    // line is logged only when fewer than 4 chunks (remaining times 100 below 400) are
+                    // left queued.
+                    if (remaining * LongSeekThresholdMs <
+                        _prefetchCapacityChunks * PrefetchLowLevelPercent)
+                    {
+                        AsioDiagnosticLog.Line(
+                            $"[DiagPrefetch-Low] remaining={remaining}/" +
+                            $"{_prefetchCapacityChunks} chunks");
+                    }
                 }
-            }
 
-            // A chunk may span several Read calls. Its offset persists across calls in the fields.
-            int fragment = Math.Min(
-                _currentChunkLength - _currentChunkOffset,
-                destination.Length - total);
+                // A chunk may span several Read calls. Its offset persists across calls in the fields.
+                int fragment = Math.Min(
+                    _currentChunkLength - _currentChunkOffset,
+                    destination.Length - total);
 
-            new ReadOnlySpan<byte>(_currentChunkBuffer, _currentChunkOffset, fragment)
-                .CopyTo(destination[total..]);
+                new ReadOnlySpan<byte>(_currentChunkBuffer, _currentChunkOffset, fragment)
+                    .CopyTo(destination[total..]);
 
-            _currentChunkOffset += fragment;
-            total += fragment;
-            diagChunkTakes++;
+                _currentChunkOffset += fragment;
+                total += fragment;
+                diagChunkTakes++;
 
-            // Return the chunk buffer to the pool only when it is fully
-            // drained.
-            if (_currentChunkOffset >= _currentChunkLength)
-            {
-                // A buffer is returned only after its last valid byte has been copied, so no data
-                // in use is ever pooled.
-                ArrayPool<byte>.Shared.Return(_currentChunkBuffer);
-                _currentChunkBuffer = null;
-                _currentChunkOffset = 0;
-                _currentChunkLength = 0;
+                // Return the chunk buffer to the pool only when it is fully
+                // drained.
+                if (_currentChunkOffset >= _currentChunkLength)
+                {
+                    // A buffer is returned only after its last valid byte has been copied, so no data
+                    // in use is ever pooled.
+                    ArrayPool<byte>.Shared.Return(_currentChunkBuffer);
+                    _currentChunkBuffer = null;
+                    _currentChunkOffset = 0;
+                    _currentChunkLength = 0;
+                }
             }
         }
         // Silence padding counts too, so Position keeps advancing through underruns.
