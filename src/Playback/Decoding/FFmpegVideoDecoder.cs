@@ -57,7 +57,7 @@ public sealed unsafe partial class FFmpegVideoDecoder : IVideoSource, IDisposabl
     // Position of the frame parked by the last seek, if any.
     private TimeSpan? _postSeekActualPosition;
 
-    // Codecs for which the seek drain skips B-frames only; all others skip non-reference frames.
+    // Codecs for which the seek drain skips B-frames; all others decode every frame.
     private static readonly AVCodecID[] s_drainBidirCodecs =
         Array.Empty<AVCodecID>();
 
@@ -580,10 +580,6 @@ public sealed unsafe partial class FFmpegVideoDecoder : IVideoSource, IDisposabl
         if (_disposed || !CanSeek) return;
         AsioDiagnosticLog.Line($"[DiagSeek-VideoEnter] target={position.TotalSeconds:F3}s");
 
-        // Stop the producer before taking _lock so it is no longer reading from _formatCtx
-        // while the seek runs.
-        StopPacketProducer();
-
         long lockStart = Stopwatch.GetTimestamp();
         lock (_lock)
         {
@@ -591,6 +587,12 @@ public sealed unsafe partial class FFmpegVideoDecoder : IVideoSource, IDisposabl
             AsioDiagnosticLog.Line($"[DiagSeek-VideoLockAcquired] lockWaitMs={lockWaitMs}");
 
             if (_disposed) return;
+
+            // Stop the producer so it is no longer reading from _formatCtx while the seek runs.
+            // It is stopped under _lock, which the producer never takes, so a TryReadFrame in
+            // flight finishes first and never reads the queue alongside the stop's drain or takes
+            // its completion for the end of the stream.
+            StopPacketProducer();
 
             // Drop any old seek-result frame before the new flush so it doesn't leak.
             if (_seekResultFrame != null) { AVFrame* oldRef = _seekResultFrame; ffmpeg.av_frame_free(&oldRef); _seekResultFrame = null; }
@@ -637,13 +639,13 @@ public sealed unsafe partial class FFmpegVideoDecoder : IVideoSource, IDisposabl
             bool preferBidirectionalDecode = Array.IndexOf(s_drainBidirCodecs, _codecCtx->codec_id) >= 0;
             AVDiscard savedSkipFrame = _codecCtx->skip_frame;
             AVDiscard savedSkipLoopFilter = _codecCtx->skip_loop_filter;
-            // During the drain, frames before the target are only decoded to be thrown away, so
-            // non-reference frames are skipped to save time. Reference frames must still decode or
-            // the frame at the target would be built on missing data.
-            _codecCtx->skip_frame = preferBidirectionalDecode ? AVDiscard.AVDISCARD_BIDIR : AVDiscard.AVDISCARD_NONREF;
-            // The loop filter is skipped on non-key frames only while draining. Both settings are
-            // put back in the finally block so normal playback decodes at full quality.
-            _codecCtx->skip_loop_filter = preferBidirectionalDecode ? AVDiscard.AVDISCARD_BIDIR : AVDiscard.AVDISCARD_NONKEY;
+            // During the drain every frame is decoded: the frame at the target may be a
+            // non-reference one, which a skip would drop and park a later frame in its place.
+            _codecCtx->skip_frame = preferBidirectionalDecode ? AVDiscard.AVDISCARD_BIDIR : AVDiscard.AVDISCARD_DEFAULT;
+            // The loop filter runs on every frame too: reference frames built without deblocking
+            // would carry drift into the parked frame and those after it until the next keyframe.
+            // Both settings are put back in the finally block.
+            _codecCtx->skip_loop_filter = preferBidirectionalDecode ? AVDiscard.AVDISCARD_BIDIR : AVDiscard.AVDISCARD_DEFAULT;
             int drainIterations = 0;
             bool firstDrainFrameLogged = false;
             var stopwatch = Stopwatch.StartNew();
@@ -804,8 +806,8 @@ public sealed unsafe partial class FFmpegVideoDecoder : IVideoSource, IDisposabl
 
     public void Dispose()
     {
-        // The producer is stopped before the lock is taken, for the same reason as in Seek: it
-        // must no longer be reading _formatCtx when the contexts are freed.
+        // The producer is stopped before the lock is taken: it must no longer be reading
+        // _formatCtx when the contexts are freed.
         StopPacketProducer();
         lock (_lock)
         {
