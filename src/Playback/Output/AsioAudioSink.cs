@@ -564,7 +564,9 @@ public sealed class AsioAudioSink : IAudioSink, IDisposable
         _provider.SetOutputMode(false);
         _provider.ResetStabilityTracking();
         var sw = Stopwatch.StartNew();
-        _output.Play();
+        // A reset rebuilds _output under this lock, so Play reaches the driver it leaves.
+        lock (_resetLock)
+            _output.Play();
         AsioDiagnosticLog.Line($"StartAsync: Play() returned in {sw.Elapsed.TotalMilliseconds:F1}ms (tid={tid}, pre-roll silent)");
 
         TimeSpan stableAt = TimeSpan.Zero;
@@ -673,6 +675,12 @@ public sealed class AsioAudioSink : IAudioSink, IDisposable
                         AsioDiagnosticLog.Line("StartAsync: aborted (provider cleared)");
                         return;
                     }
+                    if (_provider.StableConsecutiveReads < PreRollRequiredStableReads)
+                    {
+                        AsioDiagnosticLog.Line($"StartAsync: TIMEOUT waiting for stability to return at {sw.Elapsed.TotalMilliseconds:F1}ms — treating as driver failure");
+                        throw new TimeoutException(
+                            $"ASIO driver '{_driverName}' did not deliver stable callbacks within {PreRollTimeout.TotalSeconds:F0} seconds.");
+                    }
                     stableAt = sw.Elapsed;
                     AsioDiagnosticLog.Line($"StartAsync: stability regained at {stableAt.TotalMilliseconds:F1}ms — re-evaluating case");
                     regressed = true;
@@ -743,7 +751,9 @@ public sealed class AsioAudioSink : IAudioSink, IDisposable
             throw new InvalidOperationException("Sink is not initialized.");
         try
         {
-            _output.Play();
+            // A reset rebuilds _output under this lock, so Play reaches the driver it leaves.
+            lock (_resetLock)
+                _output.Play();
         }
         catch
         {
@@ -829,42 +839,47 @@ public sealed class AsioAudioSink : IAudioSink, IDisposable
     /// </summary>
     private void DisposeOutput()
     {
-        if (_pendingOutput != null)
+        // Taken so a reset in flight finishes first: the driver it builds is then the one disposed
+        // here, not stored and played after this returns.
+        lock (_resetLock)
         {
-            AsioDiagnosticLog.Line("DisposeOutput: disposing pending AsioOut");
-            if (_hookInstalledOn == _pendingOutput)
-                _hookInstalledOn = null;
+            if (_pendingOutput != null)
+            {
+                AsioDiagnosticLog.Line("DisposeOutput: disposing pending AsioOut");
+                if (_hookInstalledOn == _pendingOutput)
+                    _hookInstalledOn = null;
+                try
+                {
+                    _pendingOutput.Dispose();
+                }
+                catch (Exception ex)
+                {
+                    AsioDiagnosticLog.Line("DisposeOutput: pending dispose exception " + ex.Message);
+                }
+                _pendingOutput = null;
+            }
+
+            if (_output == null)
+                return;
+
+            AsioDiagnosticLog.Line("DisposeOutput: begin");
             try
             {
-                _pendingOutput.Dispose();
+                _output.PlaybackStopped -= OnPlaybackStopped;
+                _output.Stop();
+                _output.Dispose();
             }
             catch (Exception ex)
             {
-                AsioDiagnosticLog.Line("DisposeOutput: pending dispose exception " + ex.Message);
+                AsioDiagnosticLog.Line("DisposeOutput: exception " + ex.Message);
             }
-            _pendingOutput = null;
+            _output = null;
+            // The provider goes with its output. _source is kept, because Initialize replaces it and
+            // Dispose clears it.
+            _provider = null;
+            AsioDiagnosticLog.Line("DisposeOutput: end");
+            AsioDiagnosticLog.LogDefaultEndpoint("AsioAudioSink.DisposeOutput post");
         }
-
-        if (_output == null)
-            return;
-
-        AsioDiagnosticLog.Line("DisposeOutput: begin");
-        try
-        {
-            _output.PlaybackStopped -= OnPlaybackStopped;
-            _output.Stop();
-            _output.Dispose();
-        }
-        catch (Exception ex)
-        {
-            AsioDiagnosticLog.Line("DisposeOutput: exception " + ex.Message);
-        }
-        _output = null;
-        // The provider goes with its output. _source is kept, because Initialize replaces it and
-        // Dispose clears it.
-        _provider = null;
-        AsioDiagnosticLog.Line("DisposeOutput: end");
-        AsioDiagnosticLog.LogDefaultEndpoint("AsioAudioSink.DisposeOutput post");
     }
 
     public void Dispose()
@@ -935,8 +950,7 @@ public sealed class AsioAudioSink : IAudioSink, IDisposable
     /// <summary>
     /// Rebuilds the driver around the same provider, so position, volume and mode carry over. The
     /// old output is unhooked first so its stop does not raise PlaybackStopped. It runs on the
-    /// reset worker while the UI thread may use _output; only _resetLock, which only the reset path
-    /// takes, guards it.
+    /// reset worker under _resetLock, which DisposeOutput and the Play calls also take.
     /// </summary>
     private void PerformFullReset()
     {
@@ -989,8 +1003,17 @@ public sealed class AsioAudioSink : IAudioSink, IDisposable
 
         sw.Restart();
         // If Init or construction throws here, _output stays null and the exception reaches
-        // PerformReset's log.
-        newOutput.Init(provider);
+        // PerformReset's log. A driver that failed Init is released, so it can be opened again.
+        try
+        {
+            newOutput.Init(provider);
+        }
+        catch
+        {
+            newOutput.PlaybackStopped -= OnPlaybackStopped;
+            newOutput.Dispose();
+            throw;
+        }
         AsioDiagnosticLog.Line($"[RESET] Init() took {sw.Elapsed.TotalMilliseconds:F1}ms");
 
         int? rateAfter = TryReadDriverSampleRate(newOutput);
