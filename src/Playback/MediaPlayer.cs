@@ -266,26 +266,26 @@ namespace GuitarVideoBuilder2.Playback
             // OnSinkPlaybackStopped.
             SetState(PlaybackState.Stopped);
 
-            long tS1 = Stopwatch.GetTimestamp();
+            long tSinkStop = Stopwatch.GetTimestamp();
             _sink.Stop();
-            long sinkStopMs = (long)Stopwatch.GetElapsedTime(tS1).TotalMilliseconds;
+            long sinkStopMs = (long)Stopwatch.GetElapsedTime(tSinkStop).TotalMilliseconds;
 
             _clock?.NotifyPaused(true);
 
-            long tVS1 = Stopwatch.GetTimestamp();
+            long tVideoSinkStop = Stopwatch.GetTimestamp();
             if (_videoSource is not null)
             {
                 _videoSink?.Stop();
             }
-            long videoSinkStopMs = (long)Stopwatch.GetElapsedTime(tVS1).TotalMilliseconds;
+            long videoSinkStopMs = (long)Stopwatch.GetElapsedTime(tVideoSinkStop).TotalMilliseconds;
 
             long tSrcSeek = Stopwatch.GetTimestamp();
             _source.Seek(TimeSpan.Zero);
             long sourceSeekMs = (long)Stopwatch.GetElapsedTime(tSrcSeek).TotalMilliseconds;
 
-            long tVSrc = Stopwatch.GetTimestamp();
+            long tVideoSrcSeek = Stopwatch.GetTimestamp();
             _videoSource?.Seek(TimeSpan.Zero);
-            long videoSourceSeekMs = (long)Stopwatch.GetElapsedTime(tVSrc).TotalMilliseconds;
+            long videoSourceSeekMs = (long)Stopwatch.GetElapsedTime(tVideoSrcSeek).TotalMilliseconds;
 
             // The clock resets only after both sources are at zero, so video follows the rewound
             // audio position.
@@ -564,26 +564,25 @@ namespace GuitarVideoBuilder2.Playback
                 int stoppedTid = Environment.CurrentManagedThreadId;
                 var stoppedSw  = Stopwatch.StartNew();
 
-                // Stop the video render loop before the sources are rewound.
-                long tStop1     = Stopwatch.GetTimestamp();
+                long tVideoSinkStop = Stopwatch.GetTimestamp();
                 // The video render loop stops before the sources are rewound, so it does not keep
                 // presenting frames while the decoder seeks.
                 if (_videoSource is not null)
                 {
                     _videoSink?.Stop();
                 }
-                long videoSinkStopMs  = (long)Stopwatch.GetElapsedTime(tStop1).TotalMilliseconds;
+                long videoSinkStopMs  = (long)Stopwatch.GetElapsedTime(tVideoSinkStop).TotalMilliseconds;
 
-                long tSeek1     = Stopwatch.GetTimestamp();
+                long tSrcSeek = Stopwatch.GetTimestamp();
                 if (_source is not null)
                 {
                     _source.Seek(TimeSpan.Zero);
                 }
-                long sourceSeekMs     = (long)Stopwatch.GetElapsedTime(tSeek1).TotalMilliseconds;
+                long sourceSeekMs     = (long)Stopwatch.GetElapsedTime(tSrcSeek).TotalMilliseconds;
 
-                long tVSeek1    = Stopwatch.GetTimestamp();
+                long tVideoSrcSeek = Stopwatch.GetTimestamp();
                 _videoSource?.Seek(TimeSpan.Zero);
-                long videoSourceSeekMs = (long)Stopwatch.GetElapsedTime(tVSeek1).TotalMilliseconds;
+                long videoSourceSeekMs = (long)Stopwatch.GetElapsedTime(tVideoSrcSeek).TotalMilliseconds;
 
                 // The clock is paused before it is reset, so it stays frozen at zero until the
                 // next Play.
@@ -699,16 +698,16 @@ namespace GuitarVideoBuilder2.Playback
 
             if (_source is not null)
             {
-                long tS = Stopwatch.GetTimestamp();
+                long tSourceDispose = Stopwatch.GetTimestamp();
                 _source.Dispose();
-                sourceDisposeMs = (long)Stopwatch.GetElapsedTime(tS).TotalMilliseconds;
+                sourceDisposeMs = (long)Stopwatch.GetElapsedTime(tSourceDispose).TotalMilliseconds;
                 sourceDisposed  = true;
                 _source = null;
             }
 
-            long tV           = Stopwatch.GetTimestamp();
+            long tCleanupVideo = Stopwatch.GetTimestamp();
             CleanupVideoSource();
-            long cleanupVideoMs = (long)Stopwatch.GetElapsedTime(tV).TotalMilliseconds;
+            long cleanupVideoMs = (long)Stopwatch.GetElapsedTime(tCleanupVideo).TotalMilliseconds;
 
             AsioDiagnosticLog.Line(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"[DiagStopPhases] op=CleanupSource tid={cleanupTid} wall={cleanupSw.ElapsedMilliseconds}ms" +
@@ -724,7 +723,7 @@ namespace GuitarVideoBuilder2.Playback
             long videoDisposeMs = 0;
             bool videoDisposed = false;
 
-            long tK = Stopwatch.GetTimestamp();
+            long tSinkStop = Stopwatch.GetTimestamp();
             try
             {
                 // Video sink stop errors are swallowed so the decoder below is still disposed.
@@ -733,13 +732,13 @@ namespace GuitarVideoBuilder2.Playback
             catch
             {
             }
-            long sinkStopMs = (long)Stopwatch.GetElapsedTime(tK).TotalMilliseconds;
+            long sinkStopMs = (long)Stopwatch.GetElapsedTime(tSinkStop).TotalMilliseconds;
 
             if (_videoSource is not null)
             {
-                long tD = Stopwatch.GetTimestamp();
+                long tVideoDispose = Stopwatch.GetTimestamp();
                 _videoSource.Dispose();
-                videoDisposeMs = (long)Stopwatch.GetElapsedTime(tD).TotalMilliseconds;
+                videoDisposeMs = (long)Stopwatch.GetElapsedTime(tVideoDispose).TotalMilliseconds;
                 videoDisposed  = true;
                 // Nulling the field makes HasVideo false and makes repeated cleanups skip the
                 // dispose.
