@@ -262,17 +262,16 @@ public sealed partial class FFmpegAudioDecoder : IAudioSource, IDisposable
         var pktQueue = _packetQueue;
         int outerTid = Environment.CurrentManagedThreadId;
 
-        long p3cx0 = Stopwatch.GetTimestamp();
+        long cancelStart = Stopwatch.GetTimestamp();
         cts?.Cancel();
         // Cancellation tokens only reach managed code. A thread blocked in
         // native FFmpeg code never observes the token, so signal the
         // watchdog abort as well; a blocked native read then returns
         // AVERROR_EXIT.
         _ioWatchdog.SignalAbort();
-        double p3cxMs = Stopwatch.GetElapsedTime(p3cx0).TotalMilliseconds;
-        long p3cxMsInt = (long)p3cxMs;
+        long cancelMs = (long)Stopwatch.GetElapsedTime(cancelStart).TotalMilliseconds;
 
-        long p3dx0 = Stopwatch.GetTimestamp();
+        long drainStart = Stopwatch.GetTimestamp();
         if (pktQueue != null)
         {
             // Draining frees packets that the decode thread will never take. It also frees queue
@@ -281,17 +280,15 @@ public sealed partial class FFmpegAudioDecoder : IAudioSource, IDisposable
                 FreePacketPtr(pktPtr);
             pktQueue.Writer.TryComplete();
         }
-        double p3dxMs = Stopwatch.GetElapsedTime(p3dx0).TotalMilliseconds;
-        long p3dxMsInt = (long)p3dxMs;
+        long drainMs = (long)Stopwatch.GetElapsedTime(drainStart).TotalMilliseconds;
 
-        long p3jx0 = 0;
-        long p3jxMs = 0;
+        long joinMs = 0;
         bool joinRan = false;
         // A thread cannot join itself. When the stop runs on the producer thread, the join is
         // skipped.
         if (thread != null && !ReferenceEquals(thread, Thread.CurrentThread))
         {
-            p3jx0 = Stopwatch.GetTimestamp();
+            long joinStart = Stopwatch.GetTimestamp();
             try
             {
                 thread.Join();
@@ -301,14 +298,13 @@ public sealed partial class FFmpegAudioDecoder : IAudioSource, IDisposable
                 // Swallow — producer exits on cancellation, closed-channel,
                 // or read error; no other recovery is needed here.
             }
-            double p3jxMsX = Stopwatch.GetElapsedTime(p3jx0).TotalMilliseconds;
-            p3jxMs = (long)p3jxMsX;
+            joinMs = (long)Stopwatch.GetElapsedTime(joinStart).TotalMilliseconds;
             joinRan = true;
         }
 
         AsioDiagnosticLog.Line(
-            $"[DiagProducerJoin] producer=a tid={outerTid} cancel={p3cxMsInt}ms drain={p3dxMsInt}ms" +
-            $" join={(joinRan ? p3jxMs.ToString() : "skip")}ms");
+            $"[DiagProducerJoin] producer=a tid={outerTid} cancel={cancelMs}ms drain={drainMs}ms" +
+            $" join={(joinRan ? joinMs.ToString() : "skip")}ms");
 
         // The fields are cleared only after the join, so the exiting thread never sees them reset
         // under it.
@@ -356,7 +352,7 @@ public sealed partial class FFmpegAudioDecoder : IAudioSource, IDisposable
                 // local file the watchdog cannot interrupt the read, so no
                 // deadline is armed there.
                 if (_isNetworkSource)
-                    _ioWatchdog.ArmDeadline(15_000);
+                    _ioWatchdog.ArmDeadline(FFmpegIoWatchdog.ReadTimeoutMs);
                 int rf = ffmpeg.av_read_frame(_formatCtx, pktPtr);
                 if (rf < 0)
                 {
@@ -400,7 +396,7 @@ public sealed partial class FFmpegAudioDecoder : IAudioSource, IDisposable
 
                 // Packets from other streams are freed here, so only audio packets ever enter the
                 // queue.
-                if ((int)pktPtr->stream_index != _audioStreamIndex)
+                if (pktPtr->stream_index != _audioStreamIndex)
                 {
                     ffmpeg.av_packet_unref(pktPtr);
                     ffmpeg.av_packet_free(&pktPtr);
@@ -413,8 +409,8 @@ public sealed partial class FFmpegAudioDecoder : IAudioSource, IDisposable
                 // Without a pts or a valid time-base, LatestPacketPts keeps its previous value.
                 if (pktPts != ffmpeg.AV_NOPTS_VALUE && _streamTimeBase.den > 0)
                 {
-                    double tbNum = (double)_streamTimeBase.num;
-                    double tbDen = (double)_streamTimeBase.den;
+                    double tbNum = _streamTimeBase.num;
+                    double tbDen = _streamTimeBase.den;
                     // For example, with a 1/44100 time-base, a pts of 88200 and a start pts of 0
                     // give 2.0 s.
                     double ptsSec = (pktPts - _streamStartPts) * (tbNum / tbDen);
@@ -508,12 +504,11 @@ public sealed partial class FFmpegAudioDecoder : IAudioSource, IDisposable
         var chan = _prefetchChannel;
         int outerTid = Environment.CurrentManagedThreadId;
 
-        long p3a0 = Stopwatch.GetTimestamp();
+        long cancelStart = Stopwatch.GetTimestamp();
         cts?.Cancel();
-        double p3aMs = Stopwatch.GetElapsedTime(p3a0).TotalMilliseconds;
-        long p3aMsInt = (long)p3aMs;
+        long cancelMs = (long)Stopwatch.GetElapsedTime(cancelStart).TotalMilliseconds;
 
-        long p3b0 = Stopwatch.GetTimestamp();
+        long drainStart = Stopwatch.GetTimestamp();
         if (chan != null)
         {
             // Queued chunks hold rented buffers the consumer will never read, so they are returned
@@ -522,15 +517,13 @@ public sealed partial class FFmpegAudioDecoder : IAudioSource, IDisposable
                 ArrayPool<byte>.Shared.Return(drained.Buffer);
             chan.Writer.TryComplete();
         }
-        double p3bMs = Stopwatch.GetElapsedTime(p3b0).TotalMilliseconds;
-        long p3bMsInt = (long)p3bMs;
+        long drainMs = (long)Stopwatch.GetElapsedTime(drainStart).TotalMilliseconds;
 
-        long p3c0 = 0;
-        long p3cMs = 0;
+        long joinMs = 0;
         bool joinRan = false;
         if (thread != null && !ReferenceEquals(thread, Thread.CurrentThread))
         {
-            p3c0 = Stopwatch.GetTimestamp();
+            long joinStart = Stopwatch.GetTimestamp();
             try
             {
                 thread.Join();
@@ -540,14 +533,13 @@ public sealed partial class FFmpegAudioDecoder : IAudioSource, IDisposable
                 // Swallow — producer exits on cancellation or decoder error;
                 // no extra recovery is needed here.
             }
-            double p3cMsX = Stopwatch.GetElapsedTime(p3c0).TotalMilliseconds;
-            p3cMs = (long)p3cMsX;
+            joinMs = (long)Stopwatch.GetElapsedTime(joinStart).TotalMilliseconds;
             joinRan = true;
         }
 
         AsioDiagnosticLog.Line(
-            $"[DiagProducerJoin] producer=b tid={outerTid} cancel={p3aMsInt}ms drain={p3bMsInt}ms" +
-            $" join={(joinRan ? p3cMs.ToString() : "skip")}ms");
+            $"[DiagProducerJoin] producer=b tid={outerTid} cancel={cancelMs}ms drain={drainMs}ms" +
+            $" join={(joinRan ? joinMs.ToString() : "skip")}ms");
 
         // The consumer's partly read chunk is also returned, under the lock Read copies under, so
         // a Read in flight never copies from a returned buffer or returns it a second time.
@@ -940,16 +932,14 @@ public sealed partial class FFmpegAudioDecoder : IAudioSource, IDisposable
         // The resampler may hold delayed samples, so size the output for
         // swr_get_delay + nbSamples input samples, rescaled to the output
         // rate and rounded up.
-        int inRateForFit = _sourceRate;
-        int outRateForFit = _outputRate;
-        long srcDelayPlusN = ffmpeg.swr_get_delay(_swrCtx, inRateForFit) + nbSamples;
+        long srcDelayPlusN = ffmpeg.swr_get_delay(_swrCtx, _sourceRate) + nbSamples;
         // Rounding up keeps swr_convert from truncating output. For example, a delay of 16 plus
         // 1024 input samples at 44100 to 48000 Hz is 1040 * 48000 / 44100 = 1131.97, which rounds
         // up to 1132 samples. At a BlockAlign of 8 that is 9056 bytes.
-        int out_count = (int)ffmpeg.av_rescale_rnd(
-            srcDelayPlusN, outRateForFit, inRateForFit,
+        int outCount = (int)ffmpeg.av_rescale_rnd(
+            srcDelayPlusN, _outputRate, _sourceRate,
             AVRounding.AV_ROUND_UP);
-        int outBytes = out_count * Format.BlockAlign;
+        int outBytes = outCount * Format.BlockAlign;
         EnsureCarryOverCapacity(outBytes);
 
         fixed (byte* dst = _carryOver)
@@ -957,7 +947,7 @@ public sealed partial class FFmpegAudioDecoder : IAudioSource, IDisposable
             byte** dstArray = stackalloc byte*[1];
             dstArray[0] = dst;
             int outSamples = ffmpeg.swr_convert(_swrCtx, dstArray,
-                out_count, _frame->extended_data, nbSamples);
+                outCount, _frame->extended_data, nbSamples);
             // When swr_convert fails, the frame's audio is dropped and the carry-over is emptied.
             if (outSamples < 0)
             {
@@ -1060,11 +1050,11 @@ public sealed partial class FFmpegAudioDecoder : IAudioSource, IDisposable
             // Only network sources get a deadline; local reads cannot be
             // interrupted by the watchdog.
             if (_isNetworkSource)
-                _ioWatchdog.ArmDeadline(10_000);
+                _ioWatchdog.ArmDeadline(FFmpegIoWatchdog.SeekTimeoutMs);
 
             AsioDiagnosticLog.Line(
                 $"[DiagSeek-AudioSeekCall] ts={seekTs} anchorStream={seekStreamIndex} " +
-                $"network={_isNetworkSource} timeoutMs={(_isNetworkSource ? 10_000 : 0)}");
+                $"network={_isNetworkSource} timeoutMs={(_isNetworkSource ? FFmpegIoWatchdog.SeekTimeoutMs : 0)}");
 
             wallStageSw.Restart();
             // The range is long.MinValue to seekTs with seekTs as the wanted timestamp, so the
@@ -1126,7 +1116,7 @@ public sealed partial class FFmpegAudioDecoder : IAudioSource, IDisposable
             // past the target timestamp.
             if (_seekAnchorStreamIndex >= 0)
             {
-                long p5Now = Stopwatch.GetTimestamp();
+                long drainStart = Stopwatch.GetTimestamp();
                 int loopIters = 0, loopDiscarded = 0;
                 long firstFlushPts = ffmpeg.AV_NOPTS_VALUE;
                 bool loopFlushed = false;
@@ -1142,13 +1132,13 @@ public sealed partial class FFmpegAudioDecoder : IAudioSource, IDisposable
                     {
                         // best_effort_timestamp is preferred. The plain pts is the fallback when
                         // the decoder could not estimate one.
-                        long pcktPts = (*_frame).best_effort_timestamp;
-                        if (pcktPts == ffmpeg.AV_NOPTS_VALUE)
-                            pcktPts = (*_frame).pts;
+                        long framePts = _frame->best_effort_timestamp;
+                        if (framePts == ffmpeg.AV_NOPTS_VALUE)
+                            framePts = _frame->pts;
 
                         // A frame with neither a best-effort timestamp nor a pts cannot be placed
                         // against the target. It is dropped without counting as discarded.
-                        if (pcktPts == ffmpeg.AV_NOPTS_VALUE)
+                        if (framePts == ffmpeg.AV_NOPTS_VALUE)
                         {
                             ffmpeg.av_frame_unref(_frame);
                             continue;
@@ -1156,14 +1146,14 @@ public sealed partial class FFmpegAudioDecoder : IAudioSource, IDisposable
 
                         // Frames whose timestamp is still before the target are decoded and
                         // dropped, so the first audio handed out is at or past the seek target.
-                        if (pcktPts < rawTargetTs)
+                        if (framePts < rawTargetTs)
                         {
                             loopDiscarded++;
                             ffmpeg.av_frame_unref(_frame);
                             continue;
                         }
 
-                        firstFlushPts = pcktPts;
+                        firstFlushPts = framePts;
                         ResampleFrameToCarryOver();
                         ffmpeg.av_frame_unref(_frame);
                         loopFlushed = true;
@@ -1193,17 +1183,15 @@ public sealed partial class FFmpegAudioDecoder : IAudioSource, IDisposable
                     }
                     // Any result other than success or EAGAIN ends the drain, including
                     // AVERROR_EOF. Playback then resumes from whatever the carry-over holds.
-                    if (receiveFrameResult != ffmpeg.AVERROR_EOF)
-                        break;
                     break;
                 }
-                long p5EdMs = (long)Stopwatch.GetElapsedTime(p5Now).TotalMilliseconds;
+                long drainMs = (long)Stopwatch.GetElapsedTime(drainStart).TotalMilliseconds;
                 AsioDiagnosticLog.Line(
                     $"[DiagSeek-AudioDrain] target_pts={rawTargetTs} " +
                     $"anchorStream={seekStreamIndex}(audio={_audioStreamIndex}) " +
                     $"iters={loopIters} discardedFrames={loopDiscarded} " +
                     $"firstAcceptedPts={firstFlushPts} " +
-                    $"reachedTarget={loopFlushed} elapsed={p5EdMs}ms");
+                    $"reachedTarget={loopFlushed} elapsed={drainMs}ms");
             }
 
             // This disarms the deadline armed before the seek on network sources. Local sources
@@ -1231,14 +1219,14 @@ public sealed partial class FFmpegAudioDecoder : IAudioSource, IDisposable
         Stopwatch wallSw, long p1a, long p1b, long p2, long p3,
         long p4, long p5a, long p5b, bool avformatFailed)
     {
-        long wallMsF = wallSw.ElapsedMilliseconds;
-        long sumF = p1a + p1b + p2 + p3 + p4 + p5a + p5b;
+        long wallMs = wallSw.ElapsedMilliseconds;
+        long phasesSum = p1a + p1b + p2 + p3 + p4 + p5a + p5b;
         // A failed seek is always logged, however fast it was.
-        if (wallMsF < LongSeekThresholdMs && !avformatFailed)
+        if (wallMs < LongSeekThresholdMs && !avformatFailed)
             return;
         string tailStr = avformatFailed ? " status=avformat_FAILED" : "";
         AsioDiagnosticLog.Line(
-            $"[DiagSeek-AudioPhases] wall={wallMsF}ms phasesSum={sumF}ms " +
+            $"[DiagSeek-AudioPhases] wall={wallMs}ms phasesSum={phasesSum}ms " +
             $"p1a_stopPacketProducer={p1a}ms p1b_stopProducer={p1b}ms " +
             $"p2_lockWait={p2}ms p3_avformatSeek={p3}ms " +
             $"p4_flushSwrDrain={p4}ms " +
@@ -1290,7 +1278,7 @@ public sealed partial class FFmpegAudioDecoder : IAudioSource, IDisposable
         // Every pcm_ variant, such as little- and big-endian or signed and unsigned, is reported
         // as one name.
         if (codecName.StartsWith(PcmCodecNamePrefix, StringComparison.OrdinalIgnoreCase))
-            return "PCM";
+            return ContainerFormat.PcmCodecDisplayName;
 
         return codecName.ToUpperInvariant();
     }
@@ -1305,10 +1293,8 @@ public sealed partial class FFmpegAudioDecoder : IAudioSource, IDisposable
         var desc = ffmpeg.avcodec_descriptor_get(codecCtx->codec_id);
         if (desc == null)
             return false;
-        // AV_CODEC_PROP_LOSSY is (1 << 1).
-        const int LossyBit = 1 << 1;
         // Only the lossy bit is tested. All other property bits are ignored.
-        return (desc->props & LossyBit) != 0;
+        return (desc->props & ffmpeg.AV_CODEC_PROP_LOSSY) != 0;
     }
 
     /// <summary>Derives the source bit depth from the decoder's sample format
@@ -1377,7 +1363,7 @@ public sealed partial class FFmpegAudioDecoder : IAudioSource, IDisposable
         // av_strerror writes a null-terminated string into the 256 bytes, which PtrToStringAnsi
         // then reads.
         var buf = stackalloc byte[256];
-        ffmpeg.av_strerror(code, buf, (ulong)256);
+        ffmpeg.av_strerror(code, buf, 256);
         return Marshal.PtrToStringAnsi((IntPtr)buf) ?? $"FFmpeg error {code}";
     }
 
@@ -1480,8 +1466,8 @@ public sealed partial class FFmpegAudioDecoder : IAudioSource, IDisposable
 
         var loopSw = Stopwatch.StartNew();
         int diagIters = 0;
-        int diagTrwCalls = 0;
-        int diagTrwEmpty = 0;
+        int diagTryReadCalls = 0;
+        int diagTryReadEmpty = 0;
         int diagChunkTakes = 0;
         string diagSilenceFill = "none";
 
@@ -1504,12 +1490,12 @@ public sealed partial class FFmpegAudioDecoder : IAudioSource, IDisposable
 
                 if (_currentChunkBuffer == null)
                 {
-                    diagTrwCalls++;
+                    diagTryReadCalls++;
                     // TryRead never blocks. An empty channel yields silence immediately instead of a
                     // wait on the audio thread.
                     if (!chan.Reader.TryRead(out var seg))
                     {
-                        diagTrwEmpty++;
+                        diagTryReadEmpty++;
                         if (chan.Reader.Completion.IsCompleted)
                         {
                             diagSilenceFill = _endOfSource ? "eof" : "completedNotEof";
@@ -1530,11 +1516,10 @@ public sealed partial class FFmpegAudioDecoder : IAudioSource, IDisposable
                     // PrefetchLowLevelPercent percent of the ring's chunks
                     // remain queued. Diagnostic only.
                     int remaining = chan.Reader.Count;
-                    // With LongSeekThresholdMs at 100 this compares percentages. For example, with 16
-                    // chunks of capacity and the 25 percent low level, the right side is 400, so the
-                    // line is logged only when fewer than 4 chunks (remaining times 100 below 400) are
-                    // left queued.
-                    if (remaining * LongSeekThresholdMs <
+                    // Compares percentages. For example, with 16 chunks of capacity and the 25 percent
+                    // low level, the right side is 400, so the line is logged only when fewer than 4
+                    // chunks (remaining times 100 below 400) are left queued.
+                    if (remaining * 100 <
                         _prefetchCapacityChunks * PrefetchLowLevelPercent)
                     {
                         AsioDiagnosticLog.Line(
@@ -1577,7 +1562,7 @@ public sealed partial class FFmpegAudioDecoder : IAudioSource, IDisposable
         {
             AsioDiagnosticLog.Line(
                 $"[DiagAudioSrcRead] totalMs={loopSw.ElapsedMilliseconds} " +
-                $"iters={diagIters} tryReadCalls={diagTrwCalls} tryReadEmpty={diagTrwEmpty} " +
+                $"iters={diagIters} tryReadCalls={diagTryReadCalls} tryReadEmpty={diagTryReadEmpty} " +
                 $"chunkTakes={diagChunkTakes} silenceFill={diagSilenceFill} " +
                 $"written={total} req={destination.Length}");
         }
