@@ -58,7 +58,7 @@ public sealed unsafe partial class FFmpegVideoDecoder : IVideoSource, IDisposabl
     private TimeSpan? _postSeekActualPosition;
 
     // Codecs for which the seek drain skips B-frames; all others decode every frame.
-    private static readonly AVCodecID[] s_drainBidirCodecs =
+    private static readonly AVCodecID[] DrainBidirCodecs =
         Array.Empty<AVCodecID>();
 
     private AVBufferRef* _hwDeviceCtx;
@@ -504,7 +504,7 @@ public sealed unsafe partial class FFmpegVideoDecoder : IVideoSource, IDisposabl
                 }
 
                 if (_isNetworkSource)
-                    _ioWatchdog.ArmDeadline(15_000);
+                    _ioWatchdog.ArmDeadline(FFmpegIoWatchdog.ReadTimeoutMs);
                 int rc = ffmpeg.av_read_frame(_formatCtx, pkt);
                 if (rc < 0)
                 {
@@ -607,8 +607,8 @@ public sealed unsafe partial class FFmpegVideoDecoder : IVideoSource, IDisposabl
             // at time base 1/90000 with start pts 3600 gives 225000 + 3600 = 228600.
             long ts = (long)(seekSec * _streamTimeBase.den / _streamTimeBase.num) + _streamStartPts;
             if (_isNetworkSource)
-                _ioWatchdog.ArmDeadline(10_000);
-            AsioDiagnosticLog.Line($"[DiagSeek-VideoSeekCall] ts={ts} network={_isNetworkSource} timeoutMs={(_isNetworkSource ? 10_000 : 0)}");
+                _ioWatchdog.ArmDeadline(FFmpegIoWatchdog.SeekTimeoutMs);
+            AsioDiagnosticLog.Line($"[DiagSeek-VideoSeekCall] ts={ts} network={_isNetworkSource} timeoutMs={(_isNetworkSource ? FFmpegIoWatchdog.SeekTimeoutMs : 0)}");
             long seekStart = Stopwatch.GetTimestamp();
             // The stream index is given, so ts is taken in this stream's time base. With the
             // backward flag and max_ts equal to ts, the seek lands on a keyframe at or before the
@@ -636,7 +636,7 @@ public sealed unsafe partial class FFmpegVideoDecoder : IVideoSource, IDisposabl
             // Drain phase — decode forward until a frame's PTS lands at or past the target,
             // parking that frame for the consumer to read on the next TryReadFrame call.
             // Packets are read directly from the format context here, not via the producer.
-            bool preferBidirectionalDecode = Array.IndexOf(s_drainBidirCodecs, _codecCtx->codec_id) >= 0;
+            bool preferBidirectionalDecode = Array.IndexOf(DrainBidirCodecs, _codecCtx->codec_id) >= 0;
             AVDiscard savedSkipFrame = _codecCtx->skip_frame;
             AVDiscard savedSkipLoopFilter = _codecCtx->skip_loop_filter;
             // During the drain every frame is decoded: the frame at the target may be a
