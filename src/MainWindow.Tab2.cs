@@ -362,7 +362,7 @@ public partial class MainWindow
 
             var (videoExitCode, videoStderr) = await FFmpegRunner.RunFFmpegAsync(
                 $"-ss {inArg} -i \"{_videoPath}\" -t {durArg} -vn {AnalysisWavEncodeArgs} " +
-                $"-ar {44100} -ac 1 \"{videoAudioPath}\"").ConfigureAwait(true);
+                $"-ar {AudioSyncAnalyzer.SampleRate} -ac 1 \"{videoAudioPath}\"").ConfigureAwait(true);
 
             if (videoExitCode != 0)
             {
@@ -376,7 +376,7 @@ public partial class MainWindow
             // share one sample clock for correlation.
             var (wavExitCode, wavStderr) = await FFmpegRunner.RunFFmpegAsync(
                 $"-i \"{_wavPath}\" {AnalysisWavEncodeArgs} " +
-                $"-ar {44100} -ac 1 \"{wavTempPath}\"").ConfigureAwait(true);
+                $"-ar {AudioSyncAnalyzer.SampleRate} -ac 1 \"{wavTempPath}\"").ConfigureAwait(true);
 
             if (wavExitCode != 0)
             {
@@ -599,7 +599,7 @@ public partial class MainWindow
         }
 
         // PreviewKeyDown runs before the TextBox receives the key; do not hijack Space/arrows while typing.
-        if (Keyboard.FocusedElement is System.Windows.Controls.Primitives.TextBoxBase)
+        if (Keyboard.FocusedElement is TextBoxBase)
         {
             return;
         }

@@ -29,11 +29,11 @@ public class AutoSyncJobTests
         string durArg = FFmpegRunner.FormatSeconds(1.5);
         var (videoExitCode, videoStderr) = await FFmpegRunner.RunFFmpegAsync(
             $"-ss {inArg} -i \"{videoPath}\" -t {durArg} -vn -af atrim=start=0 -acodec pcm_s16le " +
-            $"-ar {44100} -ac 1 \"{videoAudioPath}\"");
+            $"-ar {AudioSyncAnalyzer.SampleRate} -ac 1 \"{videoAudioPath}\"");
         Assert.True(videoExitCode == 0, videoStderr);
         var (wavExitCode, wavStderr) = await FFmpegRunner.RunFFmpegAsync(
             $"-i \"{wavPath}\" -af atrim=start=0 -acodec pcm_s16le " +
-            $"-ar {44100} -ac 1 \"{wavTempPath}\"");
+            $"-ar {AudioSyncAnalyzer.SampleRate} -ac 1 \"{wavTempPath}\"");
         Assert.True(wavExitCode == 0, wavStderr);
 
         var result = AudioSyncAnalyzer.ComputeOffset(videoAudioPath, wavTempPath);
