@@ -124,7 +124,7 @@ public static class AudioSyncAnalyzer
             int fineMax = Math.Min(maxOffset, center + CoarseStepSamples);
             int fineRangeTotal = fineMax - fineMin + 1;
 
-            double[] fineResults2 = new double[fineRangeTotal];
+            double[] fineScores = new double[fineRangeTotal];
             Parallel.For(0, fineRangeTotal, fi =>
             {
                 int o = fineMin + fi;
@@ -137,12 +137,12 @@ public static class AudioSyncAnalyzer
                     lsq += l * l;
                 }
                 double den = Math.Sqrt(fineShortEnergy * lsq);
-                fineResults2[fi] = den > 0 ? cross / den : 0;
+                fineScores[fi] = den > 0 ? cross / den : 0;
             });
 
             int bestFi = 0;
             for (int i = 1; i < fineRangeTotal; i++)
-                if (fineResults2[i] > fineResults2[bestFi]) bestFi = i;
+                if (fineScores[i] > fineScores[bestFi]) bestFi = i;
 
             fineResults.Add(fineMin + bestFi);
         }
@@ -211,18 +211,16 @@ public static class AudioSyncAnalyzer
             sortedFile2 = samples2;
         }
 
-        const int refineRadius = RefineRadiusSamples;
-
         // The band-pass pass runs on the raw samples, not the envelope. Offsets carry over
         // unchanged because the envelope has one value per sample. The short/long order must match
         // the swap decided from the envelope lengths.
         var bpShort = ApplyBandpassFilter(sortedFile1, BandpassLowHz, BandpassHighHz);
         var bpLong = ApplyBandpassFilter(sortedFile2, BandpassLowHz, BandpassHighHz);
 
-        int rMin = Math.Max(0, bestOffsetFine - refineRadius);
+        int rMin = Math.Max(0, bestOffsetFine - RefineRadiusSamples);
         // This clamp keeps every o + i inside bpLong. If the filtered lengths leave no room, rMax
         // falls below rMin and is pulled back up, so at least one offset is always scored.
-        int rMax = Math.Min(bpLong.Length - bpShort.Length, bestOffsetFine + refineRadius);
+        int rMax = Math.Min(bpLong.Length - bpShort.Length, bestOffsetFine + RefineRadiusSamples);
         if (rMax < rMin) rMax = rMin;
         int rangeTotal = rMax - rMin + 1;
 
@@ -231,7 +229,7 @@ public static class AudioSyncAnalyzer
         for (int i = 0; i < refineRange; i++)
             bpsShortEnergy += bpShort[i] * bpShort[i];
 
-        double[] refineResults2 = new double[rangeTotal];
+        double[] refineScores = new double[rangeTotal];
         Parallel.For(0, rangeTotal, ri =>
         {
             int o = rMin + ri;
@@ -244,15 +242,15 @@ public static class AudioSyncAnalyzer
                 llsq += l * l;
             }
             double den = Math.Sqrt(bpsShortEnergy * llsq);
-            refineResults2[ri] = den > 0 ? cross / den : 0;
+            refineScores[ri] = den > 0 ? cross / den : 0;
         });
 
         int refineBest = 0;
         for (int i = 1; i < rangeTotal; i++)
-            if (refineResults2[i] > refineResults2[refineBest]) refineBest = i;
+            if (refineScores[i] > refineScores[refineBest]) refineBest = i;
 
         int finalOffset = rMin + refineBest;
-        double finalCorr = refineResults2[refineBest];
+        double finalCorr = refineScores[refineBest];
 
         // When the inputs were swapped, finalOffset measures file1 against file2, so the sign
         // flips to keep the result relative to file1. For example, a finalOffset of 22050 with
