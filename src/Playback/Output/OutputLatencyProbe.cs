@@ -60,7 +60,7 @@ internal static class OutputLatencyProbe
             if (client is null) return TimeSpan.Zero;
             // StreamLatency is reported in 100 ns reference-time units,
             // 10 000 of which make one millisecond.
-            return TimeSpan.FromMilliseconds(client.StreamLatency / 10000.0);
+            return TimeSpan.FromMilliseconds(client.StreamLatency / RefTimeUnitsPerMs);
         }
         catch { return TimeSpan.Zero; }
     }
@@ -106,7 +106,7 @@ internal static class OutputLatencyProbe
         {
             // Reflection here uses the same cached field as GetWasapiLatency. A missing field or
             // an uninitialised client both fall into the unreachable-client log line.
-            var client = WasapiAudioClientField?.GetValue(output) is AudioClient c ? c : null;
+            var client = WasapiAudioClientField?.GetValue(output) as AudioClient;
             if (client is null)
             {
                 AsioDiagnosticLog.Line(
