@@ -17,7 +17,7 @@ public partial class App : Application
 
     protected override void OnStartup(StartupEventArgs e)
     {
-        // PERM: unhandled exception handlers — always-on diagnostic logging.
+        // Unhandled exception handlers — always-on diagnostic logging.
         DispatcherUnhandledException += OnDispatcherUnhandledException;
         // Handlers are attached before settings, theme and language load, so a failure in those
         // steps is still logged.
