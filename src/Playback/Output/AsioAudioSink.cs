@@ -23,7 +23,7 @@ public sealed class AsioAudioSink : IAudioSink, IDisposable
 {
     // Fast-path: cache the private `driver` field once.
     private static readonly FieldInfo? s_asioOutDriverField =
-        typeof(NAudio.Wave.AsioOut)
+        typeof(AsioOut)
             .GetField("driver", BindingFlags.NonPublic | BindingFlags.Instance);
 
     /// <summary>
@@ -555,7 +555,6 @@ public sealed class AsioAudioSink : IAudioSink, IDisposable
         if (_lastInitWasHotSwap)
         {
             AsioDiagnosticLog.Line($"[Resample hot-swap] StartAsync: driver already running and settled, skipping pre-roll (tid={tid})");
-            await Task.CompletedTask;
             return;
         }
 
