@@ -22,7 +22,7 @@ namespace GuitarVideoBuilder2.Playback.Output;
 public sealed class AsioAudioSink : IAudioSink, IDisposable
 {
     // Fast-path: cache the private `driver` field once.
-    private static readonly FieldInfo? s_asioOutDriverField =
+    private static readonly FieldInfo? AsioOutDriverField =
         typeof(AsioOut)
             .GetField("driver", BindingFlags.NonPublic | BindingFlags.Instance);
 
@@ -63,7 +63,7 @@ public sealed class AsioAudioSink : IAudioSink, IDisposable
     private volatile bool _resetObservedSinceInit;
     private bool _lastInitWasHotSwap;
     private AsioPlaybackMode _activeMode;
-    private static bool s_dacWarmInProcess;
+    private static bool _dacWarmInProcess;
     private int _generation;
     private readonly object _resetLock = new object();
     private int _activeResampleRate = ResampleOutputSampleRate;
@@ -279,7 +279,7 @@ public sealed class AsioAudioSink : IAudioSink, IDisposable
             return;
         }
 
-        object? driverExt = s_asioOutDriverField?.GetValue(_pendingOutput);
+        object? driverExt = AsioOutDriverField?.GetValue(_pendingOutput);
         if (driverExt == null)
         {
             AsioDiagnosticLog.Line("PreSetRateAsync: driverExt not found via reflection — falling back to in-Init SetSampleRate");
@@ -696,7 +696,7 @@ public sealed class AsioAudioSink : IAudioSink, IDisposable
             $"resetObserved={_resetObservedSinceInit}, targetFlipAt={finalFlipAt.TotalMilliseconds:F1}ms)");
         // Process-wide: after the first successful start, later starts without a reset flip after
         // only the 50 ms cushion.
-        s_dacWarmInProcess = true;
+        _dacWarmInProcess = true;
 
         AudioSourceWaveProvider? provider = _provider;
         if (provider == null)
@@ -724,7 +724,7 @@ public sealed class AsioAudioSink : IAudioSink, IDisposable
     private TimeSpan ComputeTargetFlipAt(TimeSpan stableAt)
     {
         TimeSpan cushionAt = stableAt + PostStabilityCushion;
-        if (!s_dacWarmInProcess)
+        if (!_dacWarmInProcess)
         {
             TimeSpan dacAt = stableAt + PostResetDacMargin;
             return dacAt > cushionAt ? dacAt : cushionAt;
@@ -1040,7 +1040,7 @@ public sealed class AsioAudioSink : IAudioSink, IDisposable
 
         try
         {
-            object? driverExt = s_asioOutDriverField?.GetValue(output);
+            object? driverExt = AsioOutDriverField?.GetValue(output);
             if (driverExt == null)
             {
                 AsioDiagnosticLog.Line("HookAsioMessages: driverExt not found");
@@ -1124,7 +1124,7 @@ public sealed class AsioAudioSink : IAudioSink, IDisposable
     {
         try
         {
-            object? driverExt = s_asioOutDriverField?.GetValue(output);
+            object? driverExt = AsioOutDriverField?.GetValue(output);
             if (driverExt == null)
                 return null;
 
@@ -1155,7 +1155,7 @@ public sealed class AsioAudioSink : IAudioSink, IDisposable
     {
         try
         {
-            object? driverExt = s_asioOutDriverField?.GetValue(output);
+            object? driverExt = AsioOutDriverField?.GetValue(output);
             if (driverExt == null)
             {
                 AsioDiagnosticLog.Line("[caps " + label + "] driverExt null");
